@@ -1,0 +1,2 @@
+// The plug-in reads the host's container and the certificate check from static state.
+[assembly: Xunit.CollectionBehavior(DisableTestParallelization = true)]
