@@ -3,6 +3,7 @@ namespace SAP.VE.FileTransfer.HttpHandler.Tests
     using System;
     using System.IO;
     using System.Linq;
+    using System.Runtime.InteropServices;
     using System.Text;
     using System.Threading;
     using Xunit;
@@ -158,7 +159,7 @@ namespace SAP.VE.FileTransfer.HttpHandler.Tests
         }
 
         [Fact]
-        public void RunningTaskCanBeWaitedForButNotStartedTwice()
+        public void RunningTaskCanBeWaitedForButNotStartedTwiceNorCounted()
         {
             var received = new ManualResetEvent(false);
             var release = new ManualResetEvent(false);
@@ -173,6 +174,7 @@ namespace SAP.VE.FileTransfer.HttpHandler.Tests
                     Assert.True(received.WaitOne(10000));
 
                     Assert.False(run.Task.Wait(100));
+                    Assert.Equal(1 /* S_FALSE */, Assert.Throws<COMException>(() => run.Counters).ErrorCode);
                     Assert.Throws<InvalidOperationException>(() => run.Task.Start(null));
 
                     release.Set();

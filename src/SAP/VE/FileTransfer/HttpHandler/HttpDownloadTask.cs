@@ -197,7 +197,7 @@ namespace SAP.VE.FileTransfer.HttpHandler
         DownloadTaskInstrumentationCounters IDownloadTaskInstrumentation.Counters
         {
             // Counters are only final in a terminal status. In any other status this raises a
-            // COM-style error from the S_FALSE HRESULT instead of returning partial values.
+            // COMException with the S_FALSE HRESULT instead of returning partial values.
             get
             {
                 switch (Status)
@@ -208,8 +208,7 @@ namespace SAP.VE.FileTransfer.HttpHandler
                         // these statuses are valid
                         break;
                     default:
-                        Marshal.ThrowExceptionForHR(Win32.S_FALSE);
-                        break;
+                        throw new COMException("The task has not ended.", Win32.S_FALSE);
                 }
                 return _counters;
             }
