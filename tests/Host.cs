@@ -133,7 +133,7 @@ namespace SAP.VE.FileTransfer.HttpHandler.Tests
             context.Response.AddHeader("Location", location);
         }
 
-        public static int FreePort(string address)
+        private static int FreePort(string address)
         {
             var probe = new TcpListener(IPAddress.Parse(address), 0);
             probe.Start();
