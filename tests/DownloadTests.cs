@@ -66,6 +66,7 @@ namespace SAP.VE.FileTransfer.HttpHandler.Tests
                 Assert.Equal(Path.Combine(host.Folder, "report.txt"), host.Download(server.Url + "attachment").Task.LocalFullPath);
                 Assert.Equal(Path.Combine(host.Folder, "127.0.0.1.tmp"), host.Download(server.Url).Task.LocalFullPath);
                 Assert.Equal(Path.Combine(host.Folder, "report[1].txt"), host.Download(server.Url + "attachment").Task.LocalFullPath);
+                Assert.Equal(DownloadTaskStatus.Error, host.Download(server.Url + new string('n', 300) + ".txt").Task.Status);
             }
         }
 
@@ -96,11 +97,11 @@ namespace SAP.VE.FileTransfer.HttpHandler.Tests
             }))
             using (var host = new Host())
             {
-                var run = host.Download(server.Url + "start");
+                var run = host.Download(server.Url + "start?from=here");
                 Assert.Equal(DownloadTaskStatus.Finished, run.Task.Status);
                 Assert.Equal(Path.Combine(host.Folder, "target.txt"), run.Task.LocalFullPath);
                 Assert.Equal(_Text, File.ReadAllBytes(run.Task.LocalFullPath));
-                Assert.Equal(string.Format("URL '{0}start' redirected to '{0}files/target.txt'.", server.Url), run.Messages.Single());
+                Assert.Equal(string.Format("URL '{0}start?from=here' redirected to '{0}files/target.txt'.", server.Url), run.Messages.Single());
                 Assert.Equal(1, run.Counters.RedirectionCount);
 
                 run = host.Download(server.Url + "loop");

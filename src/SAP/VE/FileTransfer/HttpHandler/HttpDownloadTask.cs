@@ -437,10 +437,8 @@ namespace SAP.VE.FileTransfer.HttpHandler
                 {
                     break;
                 }
-                // Closed before the switch, but StatusCode and the headers are still read
-                // afterward, since they were already received.
-                httpWebResponse.Close();
-
+                // Closed when the switch is left, after StatusCode and the headers are read.
+                using (httpWebResponse)
                 switch (httpWebResponse.StatusCode)
                 {
                     case HttpStatusCode.MultipleChoices: // treat all 3xx the same as MovedPermanently
@@ -490,7 +488,7 @@ namespace SAP.VE.FileTransfer.HttpHandler
         /// <summary>
         /// Creates the folder if needed, then opens a file that does not exist yet. Each name
         /// collision adds a counter before the extension: "a.zip" becomes "a[1].zip", then
-        /// "a[2].zip". Any IOException, not only a name clash, moves on to the next counter.
+        /// "a[2].zip". An IOException other than a name clash, such as a full disk, is rethrown.
         /// </summary>
         private static FileStream CreateFileStream(string folderPath, WebResponse webResponse, out string contentType)
         {
@@ -516,6 +514,8 @@ namespace SAP.VE.FileTransfer.HttpHandler
                 }
                 catch (IOException)
                 {
+                    if (!File.Exists(filePath)) // not a name clash
+                        throw;
                     if (postfix == long.MaxValue)
                         throw new ApplicationException(
                             string.Format("Cannot create unique name for file '{0}' in folder '{1}'.",
@@ -596,7 +596,7 @@ namespace SAP.VE.FileTransfer.HttpHandler
                     }
                     else // support for relative URLs -> need to drop Query & Fragment to build the url correctly
                     {
-                        var builder = new UriBuilder(previousUrl) {Path = url};
+                        var builder = new UriBuilder(previousUrl) {Path = url, Query = null, Fragment = null};
                         uri = builder.Uri;
                     }
                 }
