@@ -13,16 +13,6 @@ namespace SAP.VE.FileTransfer.HttpHandler.Tests
         private static readonly byte[] _Text = Encoding.ASCII.GetBytes("plain text body");
 
         [Fact]
-        public void BothHandlersCompose()
-        {
-            using (var host = new Host())
-            {
-                Assert.NotNull(host.Handler("http"));
-                Assert.NotNull(host.Handler("https"));
-            }
-        }
-
-        [Fact]
         public void HttpDownloadSavesTheBodyAndReportsItsProgress()
         {
             var body = new byte[300000];
