@@ -32,7 +32,7 @@ namespace SAP.VE.FileTransfer.Example
             foreach (string uri in args.Skip(1))
             {
                 Uri parsed;
-                var handler = System.Uri.TryCreate(uri, UriKind.Absolute, out parsed)
+                var handler = Uri.TryCreate(uri, UriKind.Absolute, out parsed)
                     ? handlers.FirstOrDefault(h => (string)h.Metadata["ProtocolName"] == parsed.Scheme)
                     : null;
                 if (handler == null)
@@ -67,11 +67,12 @@ namespace SAP.VE.FileTransfer.Example
                 var instrumentation = task as IDownloadTaskInstrumentation;
                 if (instrumentation != null)
                 {
-                    var c = instrumentation.Counters;
+                    var counters = instrumentation.Counters;
                     Console.WriteLine("  Counters:     {0} ms in all, {1} ms in queue, {2} ms in progress, {3} ms response, " +
                         "{4} ms download, {5} B/s, {6} bytes, {7} redirections",
-                        c.TotalDuration, c.InQueueDuration, c.InProgressDuration, c.ResponseDuration,
-                        c.DownloadDuration, c.AverageDownloadSpeed, c.ContentSize, c.RedirectionCount);
+                        counters.TotalDuration, counters.InQueueDuration, counters.InProgressDuration,
+                        counters.ResponseDuration, counters.DownloadDuration, counters.AverageDownloadSpeed,
+                        counters.ContentSize, counters.RedirectionCount);
                 }
             }
             return allTaken && tasks.All(t => t.Status == DownloadTaskStatus.Finished) ? 0 : 1;
