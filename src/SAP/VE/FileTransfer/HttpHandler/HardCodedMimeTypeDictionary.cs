@@ -2,6 +2,7 @@ namespace SAP.VE.FileTransfer.HttpHandler
 {
     using System;
     using System.Collections.Generic;
+    using System.Net.Mime;
 
     /// <summary>
     /// MIME types of common file extensions, used when neither the response nor the registry
@@ -9,8 +10,6 @@ namespace SAP.VE.FileTransfer.HttpHandler
     /// </summary>
     internal static class HardCodedMimeTypeDictionary
     {
-        private const string _DefaultMimeType = "application/octet-stream";
-
         private static readonly Dictionary<string, string> _MimeTypes =
             new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase)
             {
@@ -51,7 +50,7 @@ namespace SAP.VE.FileTransfer.HttpHandler
         public static string GetMimeType(string extension)
         {
             string mimeType;
-            return extension != null && _MimeTypes.TryGetValue(extension, out mimeType) ? mimeType : _DefaultMimeType;
+            return extension != null && _MimeTypes.TryGetValue(extension, out mimeType) ? mimeType : MediaTypeNames.Application.Octet;
         }
     }
 }

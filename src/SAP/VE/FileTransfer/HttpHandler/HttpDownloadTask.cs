@@ -651,13 +651,13 @@ namespace SAP.VE.FileTransfer.HttpHandler
         private static string GetContentType(string filename)
         {
             if (string.IsNullOrEmpty(filename))
-                return "application/octet-stream";
+                return MediaTypeNames.Application.Octet;
 
             string ext = Path.GetExtension(filename);
 
             if (string.IsNullOrEmpty(ext))
             {
-                return "application/octet-stream";
+                return MediaTypeNames.Application.Octet;
             }
 
             // try to get Content-Type field from registry
