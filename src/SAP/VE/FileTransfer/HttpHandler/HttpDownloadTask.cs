@@ -230,8 +230,8 @@ namespace SAP.VE.FileTransfer.HttpHandler
         {
             try
             {
-                // If Cancel won before Run started, this transition is still sent to
-                // CheckStatusTransition, whose rules are not shown here.
+                // If Cancel won before Run started, CheckStatusTransition decides whether this
+                // transition is still allowed.
                 Status = DownloadTaskStatus.InProgress;
                 Logger.Write(LogSeverity.Info, _ThisClassName, string.Format("Downloading '{0}'...", _uri));
 
@@ -261,8 +261,6 @@ namespace SAP.VE.FileTransfer.HttpHandler
                     var reportStopwatch = new Stopwatch();
                     long downloadSpeed = 0;
 
-                    // This initial report is sent even when there is no response stream, so 0% is
-                    // shown.
                     FireProgressChanged(0, 0, contentLength, 0); // so that 0% is reported even if stream cannot be fetched
 
                     reportStopwatch.Start();
